@@ -87,6 +87,67 @@ unsafe class Module
     }
 }
 
+[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+unsafe delegate void MyCallBackProc(void* Context, uint StateMask, uint* pResponse, uint Signal, FTR_BITMAP* pBitmap);
+
+unsafe struct FTR_BITMAP
+{
+    public uint Width;
+    public uint Height;
+    public void* pData;
+}
+
+/// <summary>
+/// The settings of every scanning operation. pTemplate is the operation's template: the one that
+/// it makes, or the one that it checks.
+/// </summary>
+unsafe struct CommonParameters
+{
+    public IntPtr CallBack;
+    public IntPtr Context;
+    public int FARN;
+    public int Version;
+    public byte* pTemplate;
+    public int TemplateSize;
+}
+
+struct EnrollmentParameters
+{
+    public CommonParameters Common;
+    public int MaxModels;
+    public int MIOTControlOff;
+    public uint Quality;
+}
+
+struct VerificationParameters
+{
+    public CommonParameters Common;
+    public int bResult;
+    public int FARNValue;
+}
+
+struct GetBaseTemplateParameters
+{
+    public CommonParameters Common;
+}
+
+unsafe struct IdentifyParameters
+{
+    public byte* pTemplate;
+    public int TemplateSize;
+    public int FARN;
+}
+
+/// <summary>
+/// The records' templates lie one after another, TemplateSize bytes each.
+/// </summary>
+unsafe struct FTR_IDENTIFY_ARRAY
+{
+    public int TotalNumber;
+    public int TemplateSize;
+    public byte* pTemplates;
+}
+
 namespace Zensavio.SDKHelper
 {
     /// <summary>
