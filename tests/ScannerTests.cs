@@ -16,7 +16,7 @@ public class ScannerTests
     // The stand-in's codes.
     const int Cancelled = 1, NoFinger = 2, InvalidParam = 3;
 
-    static readonly Func<int, int, int> A = (x, y) => 40 + x * 5, NearA = (x, y) => 56 + x * 5,
+    static readonly Func<int, int, int> A = (x, y) => 40 + x * 5 + y, NearA = (x, y) => 56 + x * 5 + y,
         B = (x, y) => 200 - y * 7, C = (x, y) => (x / 8 + y / 6) % 2 * 200, Unknown = (x, y) => 250 - x % 2;
 
     static void Finger(Func<int, int, int> Pixel)
