@@ -16,6 +16,7 @@ string Last = args[^1];
 Bitmap Frame = null;
 var Done = new AutoResetEvent(false);
 var Records = new List<FtrIdentifyRecord>();
+bool Succeeded = false;
 
 void Scan(ZensavioSdkBase Sdk, string Image, Action Start)
 {
@@ -29,6 +30,7 @@ void Scan(ZensavioSdkBase Sdk, string Image, Action Start)
 
 void Completed(bool bSuccess, int nResult)
 {
+    Succeeded = bSuccess;
     if (!bSuccess)
         Console.WriteLine($"  error {nResult}");
     Done.Set();
@@ -40,7 +42,7 @@ foreach (string Image in args)
     using var Enrollment = new ZensavioEnrollment();
     Enrollment.OnEnrollmentComplete += Completed;
     Scan(Enrollment, Image, Enrollment.Enrollment);
-    if (Enrollment.Template != null)
+    if (Succeeded)
     {
         Console.WriteLine($"  template {Enrollment.Template.Length} bytes, quality {Enrollment.Quality}");
         Records.Add(new FtrIdentifyRecord { KeyValue = Encoding.UTF8.GetBytes(Path.GetFileName(Image)), Template = Enrollment.Template });
@@ -60,8 +62,11 @@ Console.WriteLine($"identify {Last}");
 using var Identification = new ZensavioIdentification();
 Identification.OnGetBaseTemplateComplete += Completed;
 Scan(Identification, Last, Identification.GetBaseTemplate);
-int Index = Identification.Identification(Records.ToArray());
-Console.WriteLine(Index < 0 ? "  no match" : $"  match {Encoding.UTF8.GetString(Records[Index].KeyValue)}");
+if (Succeeded)
+{
+    int Index = Identification.Identification(Records.ToArray());
+    Console.WriteLine(Index < 0 ? "  no match" : $"  match {Encoding.UTF8.GetString(Records[Index].KeyValue)}");
+}
 
 Frame?.Save("frame.png");
 return 0;
