@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 
 namespace Zensavio.SDKHelper
@@ -15,7 +16,7 @@ namespace Zensavio.SDKHelper
         {
             VerificationParameters Params = new VerificationParameters();
             GCHandle Handle = SetCommonParameters(ref Params.Common);
-            Marshal.Copy(m_Template, 0, (System.IntPtr)Params.Common.pTemplate, m_Template.Length);
+            m_Template.CopyTo(new Span<byte>(Params.Common.pTemplate, m_MaxTemplateSize));
             Params.Common.TemplateSize = m_Template.Length;
 
             int nResult = Module.VerificationProcess(&Params);
