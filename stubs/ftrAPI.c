@@ -113,8 +113,9 @@ int EnrollmentProcess(ENROLLMENT *p)
         uint8_t *f = n ? frame : t;
         if ((rc = scan(&p->Common, n + 1, p->MaxModels, f)) != OK)
             return rc;
-        if (difference(t, f) > worst)
-            worst = difference(t, f);
+        int d = difference(t, f);
+        if (d > worst)
+            worst = d;
         for (int i = 1; i < TEMPLATE_SIZE; i++)
             sum[i] += f[i];
     }
