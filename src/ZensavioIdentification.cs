@@ -9,8 +9,6 @@ namespace Zensavio.SDKHelper
 
         private void GetBaseTemplateThreadStartProc()
         {
-            m_State = EnrollmentState.process_in_progress;
-
             GetBaseTemplateParameters Params = new GetBaseTemplateParameters();
             GCHandle Handle = SetCommonParameters(ref Params.Common);
 

@@ -452,11 +452,11 @@ namespace Zensavio.SDKHelper
         {
             CheckDispose();
 
-            // Unlike Enrollment, this does not set an in-progress state before starting the
-            // thread, so two quick calls can both pass this check.
             if ((m_State != EnrollmentState.ready_to_process) && (m_State != EnrollmentState.ready_to_continue))
                 throw new System.InvalidOperationException();
 
+            // As in Enrollment, the busy state is set before the thread starts.
+            m_State = EnrollmentState.process_in_progress;
             m_WorkedThread = new Thread(new ThreadStart(GetBaseTemplateThreadStartProc));
             m_WorkedThread.IsBackground = true;
             m_WorkedThread.Start();
