@@ -87,7 +87,7 @@ public class ScannerTests
     }
 
     [Fact]
-    public void FakeSourceIsCancelledUnlessTheHandlerGoesOnAMissingFingerFailsAndDisposedObjectsThrow()
+    public void FakeSourceIsCancelledUnlessTheHandlerGoesOnAndAMissingFingerFails()
     {
         Finger((x, y) => 77);
         using var Enrollment = new ZensavioEnrollment();
