@@ -53,37 +53,32 @@ unsafe class Module
         if (pBitmap != null)
         {
 
-            Height = ((uint)pBitmap->Height);
-            Width = ((uint)pBitmap->Width);
+            Height = pBitmap->Height;
+            Width = pBitmap->Width;
             Data = pBitmap->pData;
         }
         
-        GCHandle handle; 
-        IntPtr nptr = new IntPtr(Context);
-
         // Context is a GCHandle turned into a pointer. The handle must still be allocated when the
         // native side calls back, or this cast yields an invalid handle.
-        handle = (GCHandle)nptr;
+        GCHandle handle = (GCHandle)new IntPtr(Context);
 
-        Zensavio.SDKHelper.MFTR_PROGRESS prr;
-        prr.dwSize = (uint)(*pResponse);
+        Zensavio.SDKHelper.MFTR_PROGRESS Progress;
+        Progress.dwSize = *pResponse;
         // The response buffer is read as four uints: size, count, repeat flag, total. The flag
         // sits at index 2 and the count at index 1, so the order differs from the MFTR_PROGRESS
         // field order.
-        prr.bIsRepeated = (int)*(pResponse + 2);
-        prr.dwCount = ((uint)*(pResponse + 1));
-        prr.dwTotal = (uint)*(pResponse + 3);
+        Progress.bIsRepeated = (int)*(pResponse + 2);
+        Progress.dwCount = *(pResponse + 1);
+        Progress.dwTotal = *(pResponse + 3);
 
         // Values are boxed in the exact parameter order of MyCallBackHandler.
-        object[] Params = new object[6] {prr, StateMask, Signal, Width, Height, (new IntPtr(Data)) };
+        object[] Params = new object[6] {Progress, StateMask, Signal, Width, Height, new IntPtr(Data) };
         // The GCHandle in Context must target a delegate taking these six values in this order and
         // returning uint; otherwise the reflective call or the unbox below throws.
         Delegate Callback  = (Delegate)handle.Target;
         // The handler is invoked through reflection, so any exception it throws arrives wrapped in
         // a TargetInvocationException on the native caller's thread.
-        object RetVal = Callback.Method.Invoke(Callback.Target, Params);
-
-        *pResponse = (uint)RetVal;
+        *pResponse = (uint)Callback.Method.Invoke(Callback.Target, Params);
     }
 }
 
