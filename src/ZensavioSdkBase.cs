@@ -28,11 +28,11 @@ namespace Zensavio.SDKHelper
             }
         }
         [MethodImpl(MethodImplOptions.Synchronized)]
-        protected void raise_OnPutOn(MFTR_PROGRESS i1)
+        protected void raise_OnPutOn(MFTR_PROGRESS Progress)
         {
-            if ((m_OnPutOn != null))
+            if (m_OnPutOn != null)
             {
-                m_OnPutOn(i1);
+                m_OnPutOn(Progress);
             }
         }
 
@@ -52,11 +52,11 @@ namespace Zensavio.SDKHelper
             }
         }
         [MethodImpl(MethodImplOptions.Synchronized)]
-        protected void raise_OnTakeOff(MFTR_PROGRESS i1)
+        protected void raise_OnTakeOff(MFTR_PROGRESS Progress)
         {
-            if ((m_OnTakeOff != null))
+            if (m_OnTakeOff != null)
             {
-                m_OnTakeOff(i1);
+                m_OnTakeOff(Progress);
             }
         }
 
@@ -76,11 +76,11 @@ namespace Zensavio.SDKHelper
             }
         }
         [MethodImpl(MethodImplOptions.Synchronized)]
-        protected void raise_UpdateScreenImage(Bitmap i1)
+        protected void raise_UpdateScreenImage(Bitmap Bitmap)
         {
-            if ((m_UpdateScreenImage != null))
+            if (m_UpdateScreenImage != null)
             {
-                m_UpdateScreenImage(i1);
+                m_UpdateScreenImage(Bitmap);
             }
         }
 
@@ -104,11 +104,11 @@ namespace Zensavio.SDKHelper
         /// operation. With no handler the operation is cancelled.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
-        protected bool raise_OnFakeSource(MFTR_PROGRESS i1)
+        protected bool raise_OnFakeSource(MFTR_PROGRESS Progress)
         {
-            if ((m_OnFakeSource != null))
+            if (m_OnFakeSource != null)
             {
-                return m_OnFakeSource(i1);
+                return m_OnFakeSource(Progress);
             }
             return false;
         }

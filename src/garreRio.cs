@@ -261,11 +261,11 @@ namespace Zensavio.SDKHelper
         /// raise. A handler that blocks also blocks subscription.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-        protected void raise_OnEnrollmentComplete(bool i1, int i2)
+        protected void raise_OnEnrollmentComplete(bool bSuccess, int nResult)
         {
-            if ((m_OnEnrollmentComplete != null))
+            if (m_OnEnrollmentComplete != null)
             {
-                m_OnEnrollmentComplete(i1, i2);
+                m_OnEnrollmentComplete(bSuccess, nResult);
             }
         }
         #endregion Events
@@ -416,11 +416,11 @@ namespace Zensavio.SDKHelper
             }
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-        protected void raise_OnGetBaseTemplateComplete(bool i1, int i2)
+        protected void raise_OnGetBaseTemplateComplete(bool bSuccess, int nResult)
         {
-            if ((m_OnGetBaseTemplateComplete != null))
+            if (m_OnGetBaseTemplateComplete != null)
             {
-                m_OnGetBaseTemplateComplete(i1, i2);
+                m_OnGetBaseTemplateComplete(bSuccess, nResult);
             }
         }
         #endregion Events
@@ -506,11 +506,11 @@ namespace Zensavio.SDKHelper
         /// Raised under the instance lock, like the other events.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-        protected void raise_OnVerificationComplete(bool i1, int i2, bool i3)
+        protected void raise_OnVerificationComplete(bool bSuccess, int nResult, bool bVerificationSuccess)
         {
-            if ((m_OnVerificationComplete != null))
+            if (m_OnVerificationComplete != null)
             {
-                m_OnVerificationComplete(i1, i2, i3);
+                m_OnVerificationComplete(bSuccess, nResult, bVerificationSuccess);
             }
         }
         #endregion Events
